@@ -9,6 +9,7 @@ namespace _DaldaRex
     class CommRecoveryService : ServiceBase
     {
         private DeviceConfig Devices;
+        private HPAHLogger Logger;
         private Timer CheckTimer;
 
         public CommRecoveryService()
@@ -18,6 +19,8 @@ namespace _DaldaRex
 
         protected override void OnStart(string[] args)
         {
+            if (new FeatureConfig().ActiveHealthLogging)
+                Logger = new HPAHLogger();
             Devices = DeviceConfig.Instance();
             RecoverDevices();
 
@@ -51,14 +54,14 @@ namespace _DaldaRex
                 if (!dev.IsVisible() || dev.IsRunning() || dev.IsDisabled())
                     continue;
 
-                if (!TryRecover(dev, "ReEnable", () =>
+                if (!TryRecover(dev, RecoveryMethod.ReEnable, () =>
                     {
                         Devices.DisableDevice(dev);
                         Devices.EnableDevice(dev);
                         Devices.UpdateDevicesStatus(false);
                     }))
                 {
-                    TryRecover(dev, "ReInstall", () =>
+                    TryRecover(dev, RecoveryMethod.ReInstall, () =>
                     {
                         Devices.RemoveDevice(dev);
                         Devices.RescanDevices();
@@ -68,11 +71,15 @@ namespace _DaldaRex
             }
         }
 
-        private bool TryRecover(Device dev, string Method, Action Recover)
+        private bool TryRecover(Device dev, RecoveryMethod Method, Action Recover)
         {
             EventLog.WriteEntry("IXVEVO Comm Recovery", Method + " device : " + dev.DisplayName, EventLogEntryType.Warning);
+            DateTime Started = DateTime.Now;
             Recover();
             bool Recovered = dev.IsRunning();
+            if (Logger != null)
+                Logger.WriteEvent(dev.DeviceID, dev.DisplayName, ConnectionError.YellowBang,
+                    Recovered ? RecoverResult.Success : RecoverResult.Fail, Method, (int)(DateTime.Now - Started).TotalSeconds);
             EventLog.WriteEntry("IXVEVO Comm Recovery", Method + (Recovered ? " succeeded : " : " failed : ") + dev.DisplayName,
                 Recovered ? EventLogEntryType.Information : EventLogEntryType.Error);
             return Recovered;

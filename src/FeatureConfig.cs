@@ -26,6 +26,19 @@ namespace _DaldaRex
             {
                 LoadBalance = false;
             }
+
+            try
+            {
+                //Reading Active Health Logging flag
+                if ((int)Registry.GetValue(registryPath, "Active Health Logging", 0) == 1)
+                    ActiveHealthLogging = true;
+                else
+                    ActiveHealthLogging = false;
+            }
+            catch
+            {
+                ActiveHealthLogging = false;
+            }
         }
     }
 }

@@ -162,7 +162,7 @@ namespace _DaldaRex
         {
             // The session start is set 10 seconds ahead of the given time, and UpdateDuration adds
             // the same 10 seconds back. For example, a session created at 12:00:00 has Date
-            // 12:00:10, so a call at 12:05:00 gives 280 + 10 = 290 seconds.
+            // 12:00:10, so a call at 12:05:00 gives 290 + 10 = 300 seconds.
             Date = Current.AddSeconds(10);
             // The file name comes from the shifted start time down to milliseconds, for example
             // 20240101T120010000.json, so each session writes its own file.

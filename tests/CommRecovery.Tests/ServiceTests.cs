@@ -3,6 +3,7 @@ using System.Configuration.Install;
 using System.IO;
 using System.Linq;
 using System.ServiceProcess;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -57,12 +58,12 @@ namespace _DaldaRex
             WriteDevices("stopped", "broken", "disabled", "disabled");
             HostedService Service = new HostedService();
 
-            string Log = EventLogText(() =>
+            string Log = EventLogText(() => AnalyticsTests.WithFeatureValue(0, RegistryValueKind.DWord, () =>
             {
                 Service.Start();
                 Service.CheckDevices();
                 Service.Stop();
-            });
+            }));
 
             Assert.Equal("running", State("PCI\\VEN_A"));
             Assert.Equal("running", State("PCI\\VEN_B"));
@@ -80,11 +81,14 @@ namespace _DaldaRex
         {
             WriteDevices("running", "running", "running", "running");
             HostedService Service = new HostedService();
-            Service.Start();
-            WriteDevices("running", "stopped", "running", "running");
 
-            Service.CheckDevices();
-            Service.Stop();
+            AnalyticsTests.WithFeatureValue(0, RegistryValueKind.DWord, () =>
+            {
+                Service.Start();
+                WriteDevices("running", "stopped", "running", "running");
+                Service.CheckDevices();
+                Service.Stop();
+            });
 
             Assert.Equal("running", State("PCI\\VEN_B"));
         }
