@@ -14,13 +14,21 @@ namespace _DaldaRex
         static readonly string Collector = Path.Combine(Folder, "ActiveHealthAppAnalytics.exe");
         static readonly string Log = Path.Combine(Folder, "collector.log");
         static readonly string Cert = Path.Combine(ServiceTests.Folder, "collector");
-        readonly string Saved = Path.Combine(ServiceTests.Folder, "installed-collector");
+        static readonly string Saved = Path.Combine(ServiceTests.Folder, "installed-collector");
 
         static void Run(string File, string Arguments)
         {
             Process p = Process.Start(new ProcessStartInfo(File, Arguments) { UseShellExecute = false });
             p.WaitForExit();
             Assert.Equal(0, p.ExitCode);
+        }
+
+        // A throwaway code-signing certificate, made anew for each run.
+        static CollectorTests()
+        {
+            Directory.CreateDirectory(ServiceTests.Folder);
+            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=Test -addext extendedKeyUsage=codeSigning -keyout "
+                + Cert + ".key -out " + Cert + ".crt");
         }
 
         public CollectorTests()
@@ -32,9 +40,6 @@ namespace _DaldaRex
             foreach (string f in new[] { Collector, Log })
                 if (File.Exists(f))
                     File.Move(f, Path.Combine(Saved, Path.GetFileName(f)));
-            if (!File.Exists(Cert + ".crt"))
-                Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=Test -addext extendedKeyUsage=codeSigning -keyout "
-                    + Cert + ".key -out " + Cert + ".crt");
             Environment.SetEnvironmentVariable("WINTRUST_CAFILE", Cert + ".crt");
             Environment.CurrentDirectory = "/";
         }
