@@ -110,15 +110,27 @@ namespace _DaldaRex
                 // The collector is first run with a consent check; only an exit code of 0 lets the
                 // second, argument-free run happen.
                 p.StartInfo.Arguments = "--check-consent";
-                p.Start();
-                p.WaitForExit();
-                if (p.ExitCode == 0)
+                try
                 {
-                    // The same Process object is reused, so the arguments must be cleared before
-                    // the second Start or it would repeat the consent check.
-                    p.StartInfo.Arguments = "";
                     p.Start();
                     p.WaitForExit();
+                    if (p.ExitCode == 0)
+                    {
+                        // The same Process object is reused, so the arguments must be cleared before
+                        // the second Start or it would repeat the consent check.
+                        p.StartInfo.Arguments = "";
+                        p.Start();
+                        p.WaitForExit();
+                    }
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // A declined elevation prompt, or a collector that can't be started, skips the
+                    // collection.
+                }
+                finally
+                {
+                    p.Dispose();
                 }
             }
         }
@@ -205,9 +217,10 @@ namespace _DaldaRex
         /// </summary>
         public void SaveAndClose()
         {
+            StreamWriter sw = null;
             try
             {
-                StreamWriter sw = new StreamWriter(LogFile, false);
+                sw = new StreamWriter(LogFile, false);
                 sw.WriteLine("{\n\t\"events\": [\n\t\t{");
                 sw.WriteLine("\t\t\t\"appsession\": {");
                 sw.WriteLine("\t\t\t\t\"V\": \"" + Version + "\",");
@@ -252,12 +265,13 @@ namespace _DaldaRex
                 sw.WriteLine("\t\t\t]");
 
                 sw.WriteLine("\t\t}\n\t]\n}");
-                // Only IOException is caught, and the writer is closed only on the success path.
+                // Only IOException is caught.
                 sw.Close();
             }
             catch (IOException)
             {
-
+                // A failed write leaves the writer open; closing it can fail the same way.
+                try { if (sw != null) sw.Close(); } catch (IOException) { }
             }
         }
 

@@ -20,7 +20,8 @@ namespace _DaldaRex.Tools
             public WinTrustFileInfo(string _filePath)
             {
                 // The path is copied to unmanaged memory that stays alive until this wrapper is
-                // finalized. The copy made by StructureToPtr points at that same buffer.
+                // finalized, unless a WinTrustData takes it over. The copy made by StructureToPtr
+                // points at that same buffer.
                 pszFilePath = Marshal.StringToCoTaskMemAuto(_filePath);
             }
 
@@ -136,10 +137,14 @@ namespace _DaldaRex.Tools
                 // WINTRUST_DATA holds it by pointer when the union choice is File.
                 this.FileInfoPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(WinTrustFileInfo)));
                 Marshal.StructureToPtr(wtfiData, FileInfoPtr, false);
+                // The path buffer is freed with this struct, not with the wrapper, which nothing
+                // holds from here.
+                GC.SuppressFinalize(wtfiData);
             }
 
             ~WinTrustData()
             {
+                Marshal.FreeCoTaskMem(Marshal.ReadIntPtr(FileInfoPtr, (int)Marshal.OffsetOf(typeof(WinTrustFileInfo), "pszFilePath")));
                 Marshal.FreeCoTaskMem(FileInfoPtr);
             }
         }
@@ -166,6 +171,8 @@ namespace _DaldaRex.Tools
             // StateAction is left at Ignore, so no verification state is kept that would need
             // closing.
             var result = WinVerifyTrust(INVALID_HANDLE_VALUE, WINTRUST_ACTION_GENERIC_VERIFY_V2_Guid, wtd);
+            // Until the call returns, wtd's finalizer must not free the file info it points to.
+            GC.KeepAlive(wtd);
             // Any result other than Success, including an unsigned or missing file, counts as a
             // failure.
             return result == WinVerifyTrustResult.Success;

@@ -54,9 +54,18 @@ namespace _DaldaRex
             }
         }
 
-        static string[] RunsOfCollector(bool Signed, string Consent)
+        static string[] RunsOfCollector(bool Signed, string Consent, bool Startable = true)
         {
             string Built = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ActiveHealthAppAnalytics.exe");
+            if (!Startable)
+            {
+                // With its CLI header cleared the collector is no .NET program, and with no execute
+                // bit the system refuses to start it, as when the elevation prompt is declined.
+                byte[] Image = File.ReadAllBytes(Built);
+                Array.Clear(Image, BitConverter.ToInt32(Image, 0x3C) + 24 + 96 + 14 * 8, 8);
+                Built = Path.Combine(ServiceTests.Folder, "not-startable.exe");
+                File.WriteAllBytes(Built, Image);
+            }
             if (Signed)
                 Run("osslsigncode", "sign -certs " + Cert + ".crt -key " + Cert + ".key -in " + Built + " -out \"" + Collector + "\"");
             else
@@ -78,6 +87,12 @@ namespace _DaldaRex
         public void SignedCollectorOnlyChecksWhenConsentIsRefused()
         {
             Assert.Equal(new[] { "[--check-consent]" }, RunsOfCollector(true, "0"));
+        }
+
+        [Fact]
+        public void CollectorThatCannotStartIsSkipped()
+        {
+            Assert.Empty(RunsOfCollector(true, "1", false));
         }
 
         [Fact]
