@@ -43,9 +43,9 @@ namespace _DaldaRex
         /// </summary>
         public bool EnableBTDevice()
         {
-            ClassDevices BTDevice = new ClassDevices("Bluetooth", true);
+            ClassDevices BTDevices = new ClassDevices("Bluetooth", true);
 
-            List<Device> Devices = BTDevice.GetDevices();
+            List<Device> Devices = BTDevices.GetDevices();
 
             bool isChanged = false;
             foreach (Device dev in Devices)
@@ -53,7 +53,7 @@ namespace _DaldaRex
                 if (dev.IsDisabled())
                 {
                     EventLog.WriteEntry("IXVEVO Comm Recovery", "SWEnable device : " + dev.DisplayName, EventLogEntryType.Warning, 111);
-                    BTDevice.EnableDevice(dev);
+                    BTDevices.EnableDevice(dev);
                     isChanged = true;
                 }
             }
@@ -70,11 +70,11 @@ namespace _DaldaRex
         {
             UpdateDevicesStatus(false);
 
-            List<Device> NetEs = NetDevices.GetDevices();
+            List<Device> NetDevs = NetDevices.GetDevices();
             List<Device> ModemDevs = ModemDevices.GetDevices();
             List<Device> NFCDevs = NFCDevices.GetDevices();
 
-            foreach (Device dev in NetEs)
+            foreach (Device dev in NetDevs)
             {
                 if (dev.IsVisible() && !dev.IsRunning() && !dev.IsDisabled())
                 {
@@ -148,11 +148,11 @@ namespace _DaldaRex
         /// </summary>
         public bool RemoveDevice(Device dev)
         {
-            List<Device> NetEs = NetDevices.GetDevices();
+            List<Device> NetDevs = NetDevices.GetDevices();
             List<Device> ModemDevs = ModemDevices.GetDevices();
             List<Device> NFCDevs = NFCDevices.GetDevices();
 
-            foreach (Device d in NetEs)
+            foreach (Device d in NetDevs)
             {
                 if (d.DeviceID == dev.DeviceID)
                 {
@@ -184,11 +184,11 @@ namespace _DaldaRex
         /// </summary>
         public void EnableDevice(Device dev)
         {
-            List<Device> NetEs = NetDevices.GetDevices();
+            List<Device> NetDevs = NetDevices.GetDevices();
             List<Device> ModemDevs = ModemDevices.GetDevices();
             List<Device> NFCDevs = NFCDevices.GetDevices();
 
-            foreach (Device d in NetEs)
+            foreach (Device d in NetDevs)
             {
                 if (d.DeviceID == dev.DeviceID)
                 {
@@ -218,11 +218,11 @@ namespace _DaldaRex
         /// </summary>
         public void DisableDevice(Device dev)
         {
-            List<Device> NetEs = NetDevices.GetDevices();
+            List<Device> NetDevs = NetDevices.GetDevices();
             List<Device> ModemDevs = ModemDevices.GetDevices();
             List<Device> NFCDevs = NFCDevices.GetDevices();
 
-            foreach (Device d in NetEs)
+            foreach (Device d in NetDevs)
             {
                 if (d.DeviceID == dev.DeviceID)
                 {
