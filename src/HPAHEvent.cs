@@ -191,17 +191,17 @@ namespace _DaldaRex
 
         public void UpdateDuration(DateTime Current)
         {
-            TimeSpan TimeSpan = Current - Date;
+            TimeSpan Elapsed = Current - Date;
             // TotalSeconds is truncated toward zero before the 10 seconds are added.
-            SessionDuration = (long)TimeSpan.TotalSeconds + 10;
+            SessionDuration = (long)Elapsed.TotalSeconds + 10;
         }
 
         public bool IsExpired(DateTime Current)
         {
-            TimeSpan TimeSpan = Current - Date;
+            TimeSpan Elapsed = Current - Date;
             // A session expires once more than 1440 minutes, or 24 hours, have passed since its
             // shifted start.
-            if (TimeSpan.TotalMinutes > 1440)
+            if (Elapsed.TotalMinutes > 1440)
                 return true;
             else return false;
         }
@@ -292,8 +292,8 @@ namespace _DaldaRex
 
         private void Initialization()
         {
-            string ProgramDate = Environment.ExpandEnvironmentVariables("%PROGRAMDATA%");
-            LogPath = Path.Combine(ProgramDate, @"Velvito-Calmelix\IXVEVO Active Health\App Analytics\App Logs\IXVEVO Sure Connect");
+            string ProgramData = Environment.ExpandEnvironmentVariables("%PROGRAMDATA%");
+            LogPath = Path.Combine(ProgramData, @"Velvito-Calmelix\IXVEVO Active Health\App Analytics\App Logs\IXVEVO Sure Connect");
 
             if (!Directory.Exists(LogPath))
                 Directory.CreateDirectory(LogPath);
