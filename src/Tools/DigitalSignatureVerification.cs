@@ -167,10 +167,9 @@ namespace _DaldaRex.Tools
         public static bool VerifyEmbeddedSignature(string fileName)
         {
             WinTrustData wtd = new WinTrustData(fileName);
-            Guid WINTRUST_ACTION_GENERIC_VERIFY_V2_Guid = new Guid(WINTRUST_ACTION_GENERIC_VERIFY_V2);
             // StateAction is left at Ignore, so no verification state is kept that would need
             // closing.
-            var result = WinVerifyTrust(INVALID_HANDLE_VALUE, WINTRUST_ACTION_GENERIC_VERIFY_V2_Guid, wtd);
+            var result = WinVerifyTrust(INVALID_HANDLE_VALUE, new Guid(WINTRUST_ACTION_GENERIC_VERIFY_V2), wtd);
             // Until the call returns, wtd's finalizer must not free the file info it points to.
             GC.KeepAlive(wtd);
             // Any result other than Success, including an unsigned or missing file, counts as a
